@@ -375,6 +375,15 @@ namespace GreydwarfWorkersHost
             Engine.RunSeconds(seconds, FrameTime);
         }
 
+        /// <summary>
+        /// The player walks to a point.
+        /// </summary>
+        public void Go(float x, float z)
+        {
+            Player.m_localPlayer.transform.position = new Vector3(x, 0f, z);
+            RunFrames(1);
+        }
+
         public void Press(KeyCode key)
         {
             Input.PressKey(key);

@@ -34,12 +34,16 @@ namespace GreydwarfWorkersHost
                         host.Click(words[1]);
                         break;
                     case "wait":
-                        host.Wait(float.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture));
+                        host.Wait(Number(words[1]));
                         break;
                     case "mouse":
                         string[] point = words[1].Split(' ');
-                        Input.mousePosition = new Vector3(float.Parse(point[0]), float.Parse(point[1]), 0f);
+                        Input.mousePosition = new Vector3(Number(point[0]), Number(point[1]), 0f);
                         host.RunFrames(1);
+                        break;
+                    case "go":
+                        string[] target = words[1].Split(' ');
+                        host.Go(Number(target[0]), Number(target[1]));
                         break;
                     default:
                         host.Press(Enum.Parse<KeyCode>(words[0]));
@@ -48,6 +52,11 @@ namespace GreydwarfWorkersHost
             }
 
             return 0;
+        }
+
+        private static float Number(string text)
+        {
+            return float.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 }
