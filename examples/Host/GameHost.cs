@@ -390,10 +390,13 @@ namespace GreydwarfWorkersHost
             RunFrames(1);
         }
 
+        /// <summary>
+        /// Clicks a window button; a second frame draws the window after the click.
+        /// </summary>
         public void Click(string label)
         {
             GUI.Click(label);
-            RunFrames(1);
+            RunFrames(2);
         }
 
         /// <summary>
@@ -406,6 +409,11 @@ namespace GreydwarfWorkersHost
             foreach (string line in GUI.Screen)
             {
                 text.AppendLine(line);
+            }
+
+            if (Menu.instance.m_visible)
+            {
+                text.AppendLine("== Game menu is open ==");
             }
 
             text.AppendLine("== Messages ==");

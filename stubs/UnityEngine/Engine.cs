@@ -76,7 +76,8 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Destroys every scene object and restarts the clock, so the next world starts clean.
+        /// Destroys every scene object, so the next world starts clean. The clock runs on, as it
+        /// does for the whole life of a process.
         /// </summary>
         public static void Reset()
         {
@@ -85,9 +86,6 @@ namespace UnityEngine
                 Object.Destroy(gameObject);
             }
 
-            Time.time = 0f;
-            Time.unscaledTime = 0f;
-            Time.frameCount = 0;
             Input.Reset();
             GUI.BeginFrame();
             GUI.EndFrame();
@@ -270,7 +268,7 @@ namespace UnityEngine
                 return copy;
             }
 
-            if (!(value is Object) && type.IsClass && (type.Attributes & TypeAttributes.Serializable) != 0)
+            if (!(value is Object) && type.IsClass && Attribute.IsDefined(type, typeof(SerializableAttribute)))
             {
                 object copy = Activator.CreateInstance(type, true);
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
