@@ -133,6 +133,7 @@ namespace GreydwarfWorkers
             GreydwarfWorker.ResetContainerCache();
             GreydwarfWorker.ResetSmelterCache();
             GreydwarfWorker.ResetFireplaceCache();
+            FarmCropScanner.ResetCache();
             ResetWorkerMapTracking();
         }
 

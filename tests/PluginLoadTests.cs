@@ -11,6 +11,7 @@ namespace GreydwarfWorkers.Tests
         public void ConfigFileHoldsEverySectionAndAnEditedValueIsReadOnTheNextLoad()
         {
             TestWorld.NewConfig();
+            GreydwarfWorkersConfig.ResetServerConfig();
             Engine.Reset();
             new GameObject("BepInEx_Manager").AddComponent<GreydwarfWorkersPlugin>();
 
