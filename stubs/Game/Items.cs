@@ -214,10 +214,7 @@ public class Inventory
     {
         foreach (ItemDrop.ItemData item in m_inventory)
         {
-            string itemName = isPrefabName
-                ? (item.m_dropPrefab != null ? item.m_dropPrefab.name : null)
-                : (item.m_shared != null ? item.m_shared.m_name : null);
-            if (itemName == name)
+            if (item.m_shared != null && item.m_shared.m_name == name)
             {
                 return item;
             }
@@ -314,23 +311,6 @@ public class Inventory
         AddUnits(item, moved);
         fromInventory.RemoveItem(item, moved);
         return true;
-    }
-
-    /// <summary>
-    /// Stand-in: units of the kind with this shared name.
-    /// </summary>
-    public int CountItems(string name)
-    {
-        int total = 0;
-        foreach (ItemDrop.ItemData item in m_inventory)
-        {
-            if (item.m_shared != null && item.m_shared.m_name == name)
-            {
-                total += item.m_stack;
-            }
-        }
-
-        return total;
     }
 
     /// <summary>
@@ -620,17 +600,6 @@ public class Fireplace : MonoBehaviour
     public bool m_infiniteFuel;
     public ItemDrop m_fuelItem;
     public float m_maxFuel = 10f;
-    public float m_startFuel;
-
-    // A fresh ZDO starts with m_startFuel (fuel is never negative, so -1 means unset).
-    private void Awake()
-    {
-        ZNetView nview = GetComponent<ZNetView>();
-        if (nview != null && nview.IsValid() && nview.GetZDO().GetFloat(ZDOVars.s_fuel, -1f) < 0f)
-        {
-            nview.GetZDO().Set(ZDOVars.s_fuel, m_startFuel);
-        }
-    }
 
     /// <summary>
     /// Adds one unit of the fuel item from the user's inventory while the fire is not full
@@ -756,19 +725,13 @@ public class PieceTable : MonoBehaviour
 }
 
 /// <summary>
-/// Effects play nothing here (no renderer); each Create is only counted.
+/// Effects play nothing here (no renderer).
 /// </summary>
 [Serializable]
 public class EffectList
 {
-    /// <summary>
-    /// Stand-in: how many times Create was called.
-    /// </summary>
-    public int m_timesCreated;
-
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID id = default)
     {
-        m_timesCreated++;
         return new GameObject[0];
     }
 }
@@ -786,31 +749,6 @@ public class Plant : MonoBehaviour
     public string GetHoverName()
     {
         return m_name;
-    }
-
-    /// <summary>
-    /// Stand-in: replaces the seedling by an instance of one of its grown prefabs (removing the
-    /// seedling through its ZNetView) and returns it; null when there is no such prefab.
-    /// </summary>
-    public GameObject Grow(int variant = 0)
-    {
-        if (m_grownPrefabs == null || variant < 0 || variant >= m_grownPrefabs.Length || m_grownPrefabs[variant] == null)
-        {
-            return null;
-        }
-
-        GameObject grown = UnityEngine.Object.Instantiate(m_grownPrefabs[variant], transform.position, transform.rotation);
-        ZNetView nview = GetComponent<ZNetView>();
-        if (nview != null)
-        {
-            nview.Destroy();
-        }
-        else
-        {
-            UnityEngine.Object.Destroy(gameObject);
-        }
-
-        return grown;
     }
 
     // Room to grow: no other live plant stands closer than m_growRadius on the ground plane.
@@ -911,7 +849,7 @@ public class Pickable : MonoBehaviour
 
 /// <summary>
 /// A square terrain tile of m_width cells of m_scale metres, centred on its transform, with
-/// (m_width + 1)^2 vertices. Each vertex has a height (flat 0 unless set) and a paint-mask colour
+/// (m_width + 1)^2 vertices on flat ground. Each vertex has a paint-mask colour
 /// whose green channel above 0.5 marks cultivated ground.
 /// </summary>
 public class Heightmap : MonoBehaviour
@@ -920,7 +858,6 @@ public class Heightmap : MonoBehaviour
     public float m_scale = 1f;
 
     private Color[] m_paintMask;
-    private float[] m_heights;
     private Texture2D m_paintMaskTexture;
 
     private int VertexCount => m_width >= 0 ? m_width + 1 : 0;
@@ -986,15 +923,12 @@ public class Heightmap : MonoBehaviour
         return m_paintMask[y * VertexCount + x];
     }
 
+    /// <summary>
+    /// The ground is flat: every vertex stands at the tile's height.
+    /// </summary>
     public float GetHeight(int x, int z)
     {
-        if (!InGrid(x, z))
-        {
-            return 0f;
-        }
-
-        EnsureGrid();
-        return m_heights[z * VertexCount + x];
+        return 0f;
     }
 
     public bool IsCultivated(Vector3 p)
@@ -1038,20 +972,6 @@ public class Heightmap : MonoBehaviour
         m_paintMask[y * VertexCount + x] = cultivated ? new Color(0f, 1f, 0f, 1f) : default(Color);
     }
 
-    /// <summary>
-    /// Stand-in: sets one vertex's height above the tile's centre; outside the grid it is ignored.
-    /// </summary>
-    public void SetHeight(int x, int z, float height)
-    {
-        if (!InGrid(x, z))
-        {
-            return;
-        }
-
-        EnsureGrid();
-        m_heights[z * VertexCount + x] = height;
-    }
-
     private bool InGrid(int x, int y)
     {
         return x >= 0 && y >= 0 && x < VertexCount && y < VertexCount;
@@ -1064,7 +984,6 @@ public class Heightmap : MonoBehaviour
         if (m_paintMask == null || m_paintMask.Length != count)
         {
             m_paintMask = new Color[count];
-            m_heights = new float[count];
         }
     }
 }
