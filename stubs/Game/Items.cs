@@ -10,26 +10,6 @@ public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
 
-    // Instantiate points references to the original at the copy, so an item prefab's
-    // m_dropPrefab (the prefab itself) names this instance afterwards: point it back at the
-    // registered prefab of the same name.
-    private void Awake()
-    {
-        if (m_itemData == null)
-        {
-            m_itemData = new ItemData();
-        }
-
-        if (ReferenceEquals(m_itemData.m_dropPrefab, gameObject))
-        {
-            GameObject prefab = FindRegisteredPrefab(PrefabName(gameObject.name));
-            if (prefab != null)
-            {
-                m_itemData.m_dropPrefab = prefab;
-            }
-        }
-    }
-
     /// <summary>
     /// Takes one unit off this world drop and removes the drop with its last unit. A peer that
     /// does not own the drop only claims it and gets false; it may try again next frame.
@@ -112,28 +92,6 @@ public class ItemDrop : MonoBehaviour
         itemDrop.m_itemData.m_shared.m_maxStackSize = maxStackSize;
         itemDrop.m_itemData.m_dropPrefab = prefab;
         return prefab;
-    }
-
-    private static string PrefabName(string instanceName)
-    {
-        const string cloneSuffix = "(Clone)";
-        return instanceName != null && instanceName.EndsWith(cloneSuffix, StringComparison.Ordinal)
-            ? instanceName.Substring(0, instanceName.Length - cloneSuffix.Length)
-            : instanceName;
-    }
-
-    private static GameObject FindRegisteredPrefab(string prefabName)
-    {
-        if (ObjectDB.instance != null)
-        {
-            GameObject prefab = ObjectDB.instance.GetItemPrefab(prefabName);
-            if (prefab != null)
-            {
-                return prefab;
-            }
-        }
-
-        return ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefabName) : null;
     }
 
     [Serializable]
