@@ -216,6 +216,7 @@ namespace GreydwarfWorkers
             if (!FinalizeSpawnedPlant(planted))
             {
                 Debug.LogWarning("[Greydwarf Workers] Plant '" + crop.PlantPrefab.name + "' was spawned, but ownership could not be established.");
+                CleanupFailedServerPlant(planted);
                 return false;
             }
 
@@ -233,10 +234,11 @@ namespace GreydwarfWorkers
                 return false;
             }
 
-            // If removal fails, the plant is left in the world and the call still returns false.
+            // If removal fails, the plant is removed again and the call returns false.
             if (!inventory.RemoveItem(inventoryName, crop.PlantItemAmount))
             {
                 Debug.LogError("[Greydwarf Workers] Plant '" + crop.PlantPrefab.name + "' was spawned, but the seed could not be removed from the worker inventory.");
+                CleanupFailedServerPlant(planted);
                 return false;
             }
 

@@ -121,6 +121,9 @@ namespace GreydwarfWorkers
 
         private const float SmelterOreItemNamesRefreshInterval = 5f;
 
+        // A server planting request with no answer after this many seconds counts as rejected.
+        private const float FarmPlantRequestTimeout = 10f;
+
         private static Container[] s_containerCache;
         private const float ContainerCacheRefreshInterval = 5f;
 
@@ -2823,12 +2826,14 @@ namespace GreydwarfWorkers
             }
 
             // Only one server request can be outstanding, because its result is matched to this
-            // worker and not to a particular job.
-            if (m_farmPlantRequestPending)
+            // worker and not to a particular job. A request that has timed out is given up.
+            if (m_farmPlantRequestPending && Time.time - m_farmPlantRequestTime < FarmPlantRequestTimeout)
             {
                 Debug.LogWarning("[Greydwarf Workers] Cannot start another planting job: a server planting request is still pending.");
                 return false;
             }
+
+            m_farmPlantRequestPending = false;
 
             if (m_tameable == null || !m_tameable.IsTamed())
             {
@@ -4931,8 +4936,15 @@ namespace GreydwarfWorkers
         private void UpdatePlantingFarmCropViaServer()
         {
             // While a request is in flight the worker stays in PlantingFarmCrop and does nothing.
+            // An answer that never comes, lost or sent while another peer owned the worker, counts
+            // as a rejection once the request has timed out.
             if (m_farmPlantRequestPending)
             {
+                if (Time.time - m_farmPlantRequestTime >= FarmPlantRequestTimeout)
+                {
+                    OnFarmPlantServerResult(false);
+                }
+
                 return;
             }
 
@@ -4963,6 +4975,7 @@ namespace GreydwarfWorkers
             m_pendingFarmPlantSeedName = seedItemName;
             m_pendingFarmPlantSeedAmount = seedAmount;
             m_farmPlantRequestPending = true;
+            m_farmPlantRequestTime = Time.time;
             Debug.Log("[Greydwarf Workers] " + name + " requesting server planting of '"
                 + m_targetFarmPlantCrop.PlantPrefab.name + "' at " + m_targetFarmPlantPosition + ".");
             bool requested = GreydwarfWorkersPlugin.RequestFarmPlant(this, m_targetFarmPlantCrop.PlantPrefab.name, m_targetFarmPlantPosition);
@@ -5407,6 +5420,7 @@ namespace GreydwarfWorkers
         private readonly List<Vector3> m_farmPlantCandidatePositions = new List<Vector3>();
         private int m_farmPlantCandidateIndex = 0;
         private bool m_farmPlantRequestPending = false;
+        private float m_farmPlantRequestTime = 0f;
         private int m_pendingFarmPlantSeedAmount = 0;
 
         // Reusable result array for non-allocating physics queries

@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using BepInEx.Configuration;
 
 namespace GreydwarfWorkers
@@ -99,7 +101,8 @@ namespace GreydwarfWorkers
         /// <summary>
         /// Joins the local values with '|' in a fixed order, which ApplyServerConfig reads by
         /// position. New fields must be appended at the end. Inserting or reordering fields breaks
-        /// parsing of every existing layout.
+        /// parsing of every existing layout. Invariant culture writes 2.5 as "2.5" on every
+        /// machine, which is what the invariant parse in ApplyServerConfig expects.
         /// </summary>
         public static string SerializeServerConfig()
         {
@@ -126,7 +129,8 @@ namespace GreydwarfWorkers
             // [19] FarmSeedChestSearchRange
             // [20] FarmSeedChestSearchInterval
             // [21] FarmPlantSearchSpacing
-            return string.Join("|",
+            return string.Join("|", Array.ConvertAll(new object[]
+            {
                 TamingSpeedMultiplier.Value,
                 FedDuration.Value,
                 ChestSearchRange.Value,
@@ -148,7 +152,8 @@ namespace GreydwarfWorkers
                 FarmHarvestDropSearchRange.Value,
                 FarmSeedChestSearchRange.Value,
                 FarmSeedChestSearchInterval.Value,
-                FarmPlantSearchSpacing.Value);
+                FarmPlantSearchSpacing.Value
+            }, value => Convert.ToString(value, CultureInfo.InvariantCulture)));
         }
 
         /// <summary>
@@ -169,23 +174,23 @@ namespace GreydwarfWorkers
             int i = 0;
             // float.Parse, int.Parse and bool.Parse throw when text is malformed. Those exceptions
             // are not caught here and escape to the caller.
-            m_serverTamingSpeedMultiplier = float.Parse(parts[i++]);
-            m_serverFedDuration           = float.Parse(parts[i++]);
-            m_serverChestSearchRange      = float.Parse(parts[i++]);
-            m_serverChestSearchInterval   = float.Parse(parts[i++]);
-            m_serverResourceSearchRange   = float.Parse(parts[i++]);
-            m_serverResourceSearchInterval = float.Parse(parts[i++]);
-            m_serverResourceCollectRange  = float.Parse(parts[i++]);
-            m_serverSmelterWaitInterval   = float.Parse(parts[i++]);
-            m_serverOreSmelterWaitInterval = float.Parse(parts[i++]);
-            m_serverFireplaceWaitInterval = float.Parse(parts[i++]);
-            m_serverKilnWaitInterval      = float.Parse(parts[i++]);
-            m_serverRepairWaitInterval    = float.Parse(parts[i++]);
-            m_serverDefaultResourceCapacity = int.Parse(parts[i++]);
-            m_serverWoodCapacity          = int.Parse(parts[i++]);
-            m_serverStoneCapacity         = int.Parse(parts[i++]);
-            m_serverCoalCapacity          = int.Parse(parts[i++]);
-            m_serverIngotCapacity         = int.Parse(parts[i++]);
+            m_serverTamingSpeedMultiplier = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            m_serverFedDuration           = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            m_serverChestSearchRange      = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            m_serverChestSearchInterval   = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            m_serverResourceSearchRange   = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            m_serverResourceSearchInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            m_serverResourceCollectRange  = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            m_serverSmelterWaitInterval   = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            m_serverOreSmelterWaitInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            m_serverFireplaceWaitInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            m_serverKilnWaitInterval      = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            m_serverRepairWaitInterval    = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            m_serverDefaultResourceCapacity = int.Parse(parts[i++], CultureInfo.InvariantCulture);
+            m_serverWoodCapacity          = int.Parse(parts[i++], CultureInfo.InvariantCulture);
+            m_serverStoneCapacity         = int.Parse(parts[i++], CultureInfo.InvariantCulture);
+            m_serverCoalCapacity          = int.Parse(parts[i++], CultureInfo.InvariantCulture);
+            m_serverIngotCapacity         = int.Parse(parts[i++], CultureInfo.InvariantCulture);
             // The 18th field carries EnableFulingTaming. When a 17-field payload omits it, fuling
             // taming is enabled rather than falling back to the local setting.
             if (parts.Length >= 18)
@@ -197,10 +202,10 @@ namespace GreydwarfWorkers
             // settings.
             if (parts.Length == 22)
             {
-                m_serverFarmHarvestDropSearchRange  = float.Parse(parts[i++]);
-                m_serverFarmSeedChestSearchRange    = float.Parse(parts[i++]);
-                m_serverFarmSeedChestSearchInterval = float.Parse(parts[i++]);
-                m_serverFarmPlantSearchSpacing      = float.Parse(parts[i++]);
+                m_serverFarmHarvestDropSearchRange  = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+                m_serverFarmSeedChestSearchRange    = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+                m_serverFarmSeedChestSearchInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+                m_serverFarmPlantSearchSpacing      = float.Parse(parts[i++], CultureInfo.InvariantCulture);
             }
             else
             {

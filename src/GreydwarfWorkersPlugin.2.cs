@@ -88,6 +88,10 @@ namespace GreydwarfWorkers
                     if (m_configServerUid != 0 || GreydwarfWorkersConfig.ServerConfigApplied)
                     {
                         GreydwarfWorkersConfig.ResetServerConfig();
+                        // The prefabs still hold the server's taming values, so the local ones are
+                        // applied again, as RPC_ReceiveConfig applies the server's.
+                        MakeGreydwarvesTameable();
+                        ApplyFulingTamingSettingFromServer();
                     }
 
                     m_configRequested = false;

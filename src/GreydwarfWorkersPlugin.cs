@@ -67,7 +67,12 @@ namespace GreydwarfWorkers
                 if (serverPeer == null)
                 {
                     if (m_configServerUid != 0 || GreydwarfWorkersConfig.ServerConfigApplied)
+                    {
                         GreydwarfWorkersConfig.ResetServerConfig();
+                        // The Fuling prefabs still hold the server's choice, so the local one is
+                        // applied again.
+                        ApplyFulingTamingSettingFromServer();
+                    }
 
                     m_configRequested = false;
                     m_configServerUid = 0;

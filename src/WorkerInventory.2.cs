@@ -405,7 +405,9 @@ namespace GreydwarfWorkers
         public void Clear()
         {
             // Only the ZDO owner persists this. On a non-owner, the next sync that sees a changed
-            // version or owner restores the saved items.
+            // version or owner restores the saved items. Syncing first keeps the save below from
+            // reloading stale items before it writes.
+            SyncFromNetwork(false);
             m_items.Clear();
             SaveInventory();
         }

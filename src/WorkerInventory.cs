@@ -286,7 +286,9 @@ public class WorkerInventory : MonoBehaviour
 
     public void Clear()
     {
-        // SaveInventory writes only on the owner.
+        // SaveInventory writes only on the owner. Syncing first keeps it from reloading stale items
+        // before it writes.
+        SyncFromNetwork(false);
         m_items.Clear();
         SaveInventory();
     }

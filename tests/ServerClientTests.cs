@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using GreydwarfWorkersHost;
 using Jotunn.Managers;
@@ -39,12 +40,18 @@ namespace GreydwarfWorkers.Tests
         public void LosingOrChangingTheServerDropsItsValuesAndAsksAgain()
         {
             GameHost host = TestWorld.Start(true, null, "player 0 0");
-            GreydwarfWorkersConfig.ApplyServerConfig(Fields(22));
+            MonsterAI goblin = CreatureManager.Instance.GetCreaturePrefab("Goblin").GetComponent<MonsterAI>();
+            Tameable greydwarf = CreatureManager.Instance.GetCreaturePrefab("Greydwarf").GetComponent<Tameable>();
+            ZNet.RunAs(Server, () => ZRoutedRpc.instance.InvokeRoutedRPC(Client, "GreydwarfWorkers_SendConfig", Fields(22)));
+            Assert.Empty(goblin.m_consumeItems);
 
             ZNet.instance.SetServerConnection(false, Server);
             host.RunFrames(1);
             Assert.False(GreydwarfWorkersConfig.ServerConfigApplied);
             Assert.Equal(20, GreydwarfWorkersConfig.EffectiveWoodCapacity);
+            // The prefabs take the local taming values again.
+            Assert.Contains(goblin.m_consumeItems, item => item.name == "Ruby");
+            Assert.Equal(1800f, greydwarf.m_tamingTime);
 
             ZNet.instance.SetServerConnection(true, Server);
             host.RunFrames(1);
@@ -115,6 +122,45 @@ namespace GreydwarfWorkers.Tests
             int seedsTaken = 20 - TestWorld.Count(TestWorld.At<Container>(16, -2), Seeds);
             Assert.Equal(plants.Length + TestWorld.Carried(grim, Seeds), seedsTaken);
             Assert.Equal(GreydwarfWorker.WorkerState.Inactive, grim.CurrentState);
+        }
+
+        [Fact]
+        public void APlantingRequestThatIsNeverAnsweredTimesOutAndPlantingCanStartAgain()
+        {
+            GameHost host = TestWorld.Start(true, null, "player 20 0", "field 20 0 size=3",
+                "creature 17 0 Greydwarf name=Grim tamed", "chest 16 -2 CarrotSeeds:20");
+            ZNet.RunAs(Server, () => ZRoutedRpc.instance.Register<ZDOID, string, Vector3>(
+                "GreydwarfWorkers_FarmPlantRequest", (sender, worker, prefab, position) => { }));
+            host.Press(KeyCode.F4);
+            host.Click("Plant");
+            host.Wait(150f);
+
+            GreydwarfWorker grim = TestWorld.Worker("Grim");
+            Assert.Equal(GreydwarfWorker.WorkerState.Inactive, grim.CurrentState);
+            host.Click("Plant");
+            Assert.NotEqual(GreydwarfWorker.WorkerState.Inactive, grim.CurrentState);
+        }
+
+        [Fact]
+        public void TheServerConfigReadsTheSameWhateverEitherSidesNumberFormat()
+        {
+            TestWorld.Start(false, null, "player 0 0");
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                foreach ((string server, string client) in new[] { ("de-DE", "en-US"), ("en-US", "de-DE") })
+                {
+                    CultureInfo.CurrentCulture = new CultureInfo(server);
+                    string payload = GreydwarfWorkersConfig.SerializeServerConfig();
+                    CultureInfo.CurrentCulture = new CultureInfo(client);
+                    GreydwarfWorkersConfig.ApplyServerConfig(payload);
+                    Assert.Equal(2.5f, GreydwarfWorkersConfig.EffectiveResourceCollectRange);
+                }
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -55,5 +55,21 @@ namespace GreydwarfWorkers.Tests
             Assert.True(inventory.RemoveItem("$item_wood", 18));
             Assert.True(inventory.IsEmpty());
         }
+
+        [Fact]
+        public void ClearEmptiesTheStoredInventoryAfterAnotherPeerWroteIt()
+        {
+            WorkerInventory inventory = StartInventory();
+            Assert.True(inventory.AddItem("$item_wood", 5));
+            // A peer that owned the worker meanwhile stored 8 wood and bumped the version.
+            ZDO zdo = TestWorld.Zdo(inventory);
+            zdo.Set("GreydwarfWorkers_Inventory_$item_wood", 8);
+            zdo.Set("GreydwarfWorkers_InventoryVersion", zdo.GetInt("GreydwarfWorkers_InventoryVersion") + 1);
+
+            inventory.Clear();
+
+            Assert.True(inventory.IsEmpty());
+            Assert.Equal(0, zdo.GetInt("GreydwarfWorkers_Inventory_$item_wood"));
+        }
     }
 }
