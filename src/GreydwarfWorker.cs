@@ -5166,6 +5166,13 @@ namespace GreydwarfWorkers
                 return;
             }
 
+            // The last seeds went into the last candidate spot, so the job is finished.
+            if (m_farmPlantCandidateIndex >= m_farmPlantCandidatePositions.Count)
+            {
+                CurrentState = WorkerState.Inactive;
+                return;
+            }
+
             string seedItemName;
             if (!TryGetFarmSeedItemName(out seedItemName))
             {

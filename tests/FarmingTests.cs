@@ -91,6 +91,19 @@ namespace GreydwarfWorkers.Tests
         }
 
         [Fact]
+        public void PlantingTheLastSpotWithTheLastSeedEndsTheJob()
+        {
+            GameHost host = TestWorld.Start("player 20 0", "field 20 0 size=3",
+                "creature 17 0 Greydwarf name=Grim tamed", "chest 16 -2 CarrotSeeds:9");
+            host.Press(KeyCode.F4);
+            host.Click("Plant");
+            host.Wait(12f);
+
+            Assert.Equal(9, UnityEngine.Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Length);
+            Assert.Equal(GreydwarfWorker.WorkerState.Inactive, TestWorld.Worker("Grim").CurrentState);
+        }
+
+        [Fact]
         public void FieldFillFollowsEdgesButNotCornersAndNeedsCultivatedGroundToStart()
         {
             GameHost host = TestWorld.Start("player 0 0");
