@@ -4861,6 +4861,14 @@ namespace GreydwarfWorkers
 
         private void UpdateMovingToFarmPlantPosition()
         {
+            // The spot is held only in memory. A worker loaded again mid-walk has none, so the job
+            // ends instead of walking to the world origin.
+            if (m_targetFarmPlantCrop == null)
+            {
+                CurrentState = WorkerState.WaitingForFarmPlant;
+                return;
+            }
+
             // A tight 0.5 stop range, so the plant lands close to the scanned candidate spot.
             bool arrived = WorkerMovement.MoveTo(m_monsterAI, Time.deltaTime, m_targetFarmPlantPosition, 0.5f);
             if (!arrived)

@@ -104,6 +104,19 @@ namespace GreydwarfWorkers.Tests
         }
 
         [Fact]
+        public void AWorkerLoadedAgainWhileWalkingToAPlantingSpotEndsTheJobWhereItStands()
+        {
+            GameHost host = TestWorld.Start("player 20 20", "creature 20 20 Greydwarf name=Grim tamed");
+            GreydwarfWorker grim = TestWorld.Worker("Grim");
+            // Only the state is saved with the worker; the spot it walked to was in memory.
+            TestWorld.Zdo(grim).Set("GreydwarfWorkers_State", (int)GreydwarfWorker.WorkerState.MovingToFarmPlantPosition);
+            host.Wait(5f);
+
+            Assert.Equal(GreydwarfWorker.WorkerState.Inactive, grim.CurrentState);
+            Assert.Equal(20f, grim.transform.position.x, 1);
+        }
+
+        [Fact]
         public void FieldFillFollowsEdgesButNotCornersAndNeedsCultivatedGroundToStart()
         {
             GameHost host = TestWorld.Start("player 0 0");
