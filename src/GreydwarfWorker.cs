@@ -1462,11 +1462,11 @@ namespace GreydwarfWorkers
                 return;
             }
 
-            // Despite its name this is the amount held. Free space is capacity minus held; for
-            // example, capacity 50 holding 30 takes min(20, stack).
-            int spaceInInventory = m_inventory.GetAmount("$item_coal");
+            // Free space is capacity minus the amount held; for example, capacity 50 holding 30
+            // takes min(20, stack).
+            int amountInInventory = m_inventory.GetAmount("$item_coal");
             int maxInventory = m_inventory.GetCapacity("$item_coal");
-            int freeSpace = maxInventory - spaceInInventory;
+            int freeSpace = maxInventory - amountInInventory;
 
             if (freeSpace <= 0)
             {
@@ -2174,9 +2174,9 @@ namespace GreydwarfWorkers
                 return;
             }
 
-            int spaceInInventory = m_inventory.GetAmount(m_targetOreItemName);
+            int amountInInventory = m_inventory.GetAmount(m_targetOreItemName);
             int maxInventory = m_inventory.GetCapacity(m_targetOreItemName);
-            int freeSpace = maxInventory - spaceInInventory;
+            int freeSpace = maxInventory - amountInInventory;
 
             if (freeSpace <= 0)
             {
@@ -3384,9 +3384,9 @@ namespace GreydwarfWorkers
                 return;
             }
 
-            int spaceInInventory = m_inventory.GetAmount(m_targetFireplaceFuelItemName);
+            int amountInInventory = m_inventory.GetAmount(m_targetFireplaceFuelItemName);
             int maxInventory = m_inventory.GetCapacity(m_targetFireplaceFuelItemName);
-            int freeSpace = maxInventory - spaceInInventory;
+            int freeSpace = maxInventory - amountInInventory;
 
             if (freeSpace <= 0)
             {
@@ -4057,9 +4057,9 @@ namespace GreydwarfWorkers
                 return;
             }
 
-            int spaceInInventory = m_inventory.GetAmount(m_targetKilnItemName);
+            int amountInInventory = m_inventory.GetAmount(m_targetKilnItemName);
             int maxInventory = m_inventory.GetCapacity(m_targetKilnItemName);
-            int freeSpace = maxInventory - spaceInInventory;
+            int freeSpace = maxInventory - amountInInventory;
 
             if (freeSpace <= 0)
             {
@@ -5328,9 +5328,9 @@ namespace GreydwarfWorkers
                 return;
             }
 
-            int spaceInInventory = m_inventory.GetAmount(m_targetFarmSeedItemName);
+            int amountInInventory = m_inventory.GetAmount(m_targetFarmSeedItemName);
             int maxInventory = m_inventory.GetCapacity(m_targetFarmSeedItemName);
-            int freeSpace = maxInventory - spaceInInventory;
+            int freeSpace = maxInventory - amountInInventory;
 
             if (freeSpace <= 0)
             {
