@@ -1293,7 +1293,7 @@ namespace GreydwarfWorkers
 
             // After a transfer the target is always cleared. If stock remains, a fresh search
             // picks the next chest.
-            int moved = m_inventory.TransferResourceToChest(m_targetChest, gatherDef.ItemName);
+            m_inventory.TransferResourceToChest(m_targetChest, gatherDef.ItemName);
             m_targetChest = null;
 
             if (m_inventory.IsFull(gatherDef.ItemName))
@@ -2428,8 +2428,7 @@ namespace GreydwarfWorkers
                 return;
             }
 
-            bool isOwner = smelterNview.IsOwner();
-            if (!isOwner)
+            if (!smelterNview.IsOwner())
             {
                 WorkerWorldOwnership.Request(this, smelterNview, WorkerWorldObjectType.Smelter);
                 return;
@@ -2705,7 +2704,7 @@ namespace GreydwarfWorkers
 
             // Returns early only when a retry is pending. Any other result, including failure,
             // drops the target and goes back to gathering.
-            bool collectAttempted = TryCollectItemDrop(m_targetResource, gatherDef.ItemName, out bool shouldRetry);
+            TryCollectItemDrop(m_targetResource, gatherDef.ItemName, out bool shouldRetry);
             if (shouldRetry)
             {
                 return;
@@ -3485,8 +3484,7 @@ namespace GreydwarfWorkers
 
             float currentFuel = fireplaceNview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f);
 
-            bool isOwner = fireplaceNview.IsOwner();
-            if (!isOwner)
+            if (!fireplaceNview.IsOwner())
             {
                 WorkerWorldOwnership.Request(this, fireplaceNview, WorkerWorldObjectType.Fireplace);
                 return;
@@ -4125,8 +4123,7 @@ namespace GreydwarfWorkers
                 return;
             }
 
-            bool isOwner = kilnNview.IsOwner();
-            if (!isOwner)
+            if (!kilnNview.IsOwner())
             {
                 WorkerWorldOwnership.Request(this, kilnNview, WorkerWorldObjectType.Smelter);
                 return;
@@ -4551,7 +4548,7 @@ namespace GreydwarfWorkers
 
             // A pending retry keeps the target, so the removal is tried again next frame once
             // ownership arrives.
-            bool collected = TryCollectItemDrop(m_targetFarmDrop, itemName, out bool shouldRetry);
+            TryCollectItemDrop(m_targetFarmDrop, itemName, out bool shouldRetry);
             if (shouldRetry)
             {
                 return;
