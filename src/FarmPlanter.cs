@@ -14,7 +14,7 @@ namespace GreydwarfWorkers
         /// HaveGrowSpace is non-public on Plant; if the lookup fails this stays null and every
         /// grow-space check then reports false.
         /// </summary>
-        private static readonly MethodInfo HaveGrowSpaceMethod = typeof(Plant).GetMethod("HaveGrowSpace", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        private static readonly MethodInfo HaveGrowSpaceMethod = typeof(Plant).GetMethod("HaveGrowSpace", BindingFlags.Instance | BindingFlags.NonPublic);
 
         /// <summary>
         /// Server-side spawn path that charges no seeds; the caller is expected to have handled
@@ -319,7 +319,7 @@ namespace GreydwarfWorkers
             {
                 object result = HaveGrowSpaceMethod.Invoke(plant, null);
                 // Any non-bool result is treated as no space.
-                return result is bool && (bool)result;
+                return result is bool hasGrowSpace && hasGrowSpace;
             }
             catch (Exception exception)
             {

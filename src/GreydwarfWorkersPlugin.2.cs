@@ -3,7 +3,6 @@ using Jotunn.Managers;
 using UnityEngine;
 using HarmonyLib;
 using System.Collections.Generic;
-using Jotunn.Utils;
 
 namespace GreydwarfWorkers
 {
@@ -704,7 +703,7 @@ namespace GreydwarfWorkers
             FarmCropScanner.FindHarvestableCrops(farmField, harvestables);
 
             UnityEngine.Debug.Log(
-                "[Greydwarf Workers] Harvestable crops in field: " + $"{harvestables.Count}");
+                $"[Greydwarf Workers] Harvestable crops in field: {harvestables.Count}");
         }
 
         private void OnDestroy()
@@ -2003,8 +2002,6 @@ namespace GreydwarfWorkers
 
 		    tameable.m_fedDuration =
 			GreydwarfWorkersConfig.EffectiveFedDuration;
-            tameable.m_startsTamed = false;
-
             tameable.m_startsTamed = false;
 
             // Effects and texts are copied from the boar so the newly tameable creatures give the

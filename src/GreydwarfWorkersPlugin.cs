@@ -1485,8 +1485,6 @@ namespace GreydwarfWorkers
             creatureTameable.m_fedDuration =
                 GreydwarfWorkersConfig.FedDuration.Value;
             creatureTameable.m_startsTamed = false;
-
-            creatureTameable.m_startsTamed = false;
             creatureTameable.m_sootheEffect = boarTameable.m_sootheEffect;
             creatureTameable.m_tamedEffect = boarTameable.m_tamedEffect;
             creatureTameable.m_petEffect = boarTameable.m_petEffect;
