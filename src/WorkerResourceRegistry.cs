@@ -1,6 +1,3 @@
-using BepInEx;
-using UnityEngine;
-
 namespace GreydwarfWorkers
 {
     public enum GatherResourceType { Wood, Stone, Coal, FineWood, CoreWood, YggdrasilWood, Ashwood, Timberwood, Copper, Tin, Bronze, Iron, Silver, BlackMetal, Flametal, Bloodgold }

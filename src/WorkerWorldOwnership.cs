@@ -1,6 +1,3 @@
-using BepInEx;
-using UnityEngine;
-
 namespace GreydwarfWorkers
 {
     /// <summary>

@@ -90,12 +90,3 @@ namespace Jotunn.Managers
         }
     }
 }
-
-namespace Jotunn.Utils
-{
-    // Only makes the namespace exist: the plugin imports Jotunn.Utils and uses nothing from it.
-    // Public, because a namespace holding only internal types is not visible to other assemblies.
-    public static class NamespaceMarker
-    {
-    }
-}
