@@ -44,59 +44,59 @@ namespace GreydwarfWorkers
         public static ConfigEntry<int> IngotCapacity = null!;
 
         // --- Server config overrides ---
-        private static bool m_serverConfigApplied;
-        private static float m_serverTamingSpeedMultiplier;
-        private static float m_serverFedDuration;
-        private static bool m_serverEnableFulingTaming;
-        private static float m_serverChestSearchRange;
-        private static float m_serverChestSearchInterval;
-        private static float m_serverResourceSearchRange;
-        private static float m_serverResourceSearchInterval;
-        private static float m_serverResourceCollectRange;
-        private static float m_serverSmelterWaitInterval;
-        private static float m_serverOreSmelterWaitInterval;
-        private static float m_serverFireplaceWaitInterval;
-        private static float m_serverKilnWaitInterval;
-        private static float m_serverRepairWaitInterval;
-        private static float m_serverFarmHarvestDropSearchRange;
-        private static float m_serverFarmSeedChestSearchRange;
-        private static float m_serverFarmSeedChestSearchInterval;
-        private static float m_serverFarmPlantSearchSpacing;
-        private static int m_serverDefaultResourceCapacity;
-        private static int m_serverWoodCapacity;
-        private static int m_serverStoneCapacity;
-        private static int m_serverCoalCapacity;
-        private static int m_serverIngotCapacity;
+        private static bool s_serverConfigApplied;
+        private static float s_serverTamingSpeedMultiplier;
+        private static float s_serverFedDuration;
+        private static bool s_serverEnableFulingTaming;
+        private static float s_serverChestSearchRange;
+        private static float s_serverChestSearchInterval;
+        private static float s_serverResourceSearchRange;
+        private static float s_serverResourceSearchInterval;
+        private static float s_serverResourceCollectRange;
+        private static float s_serverSmelterWaitInterval;
+        private static float s_serverOreSmelterWaitInterval;
+        private static float s_serverFireplaceWaitInterval;
+        private static float s_serverKilnWaitInterval;
+        private static float s_serverRepairWaitInterval;
+        private static float s_serverFarmHarvestDropSearchRange;
+        private static float s_serverFarmSeedChestSearchRange;
+        private static float s_serverFarmSeedChestSearchInterval;
+        private static float s_serverFarmPlantSearchSpacing;
+        private static int s_serverDefaultResourceCapacity;
+        private static int s_serverWoodCapacity;
+        private static int s_serverStoneCapacity;
+        private static int s_serverCoalCapacity;
+        private static int s_serverIngotCapacity;
 
         /// <summary>
         /// This is true from the first successful ApplyServerConfig until ResetServerConfig is
         /// called.
         /// </summary>
-        public static bool ServerConfigApplied => m_serverConfigApplied;
+        public static bool ServerConfigApplied => s_serverConfigApplied;
 
         // --- Effective accessors: return server-synced value when connected, local value otherwise ---
-        public static float EffectiveTamingSpeedMultiplier => m_serverConfigApplied ? m_serverTamingSpeedMultiplier : TamingSpeedMultiplier.Value;
-        public static float EffectiveFedDuration => m_serverConfigApplied ? m_serverFedDuration : FedDuration.Value;
-        public static bool EffectiveEnableFulingTaming => m_serverConfigApplied ? m_serverEnableFulingTaming : EnableFulingTaming.Value;
-        public static float EffectiveChestSearchRange => m_serverConfigApplied ? m_serverChestSearchRange : ChestSearchRange.Value;
-        public static float EffectiveChestSearchInterval => m_serverConfigApplied ? m_serverChestSearchInterval : ChestSearchInterval.Value;
-        public static float EffectiveResourceSearchRange => m_serverConfigApplied ? m_serverResourceSearchRange : ResourceSearchRange.Value;
-        public static float EffectiveResourceSearchInterval => m_serverConfigApplied ? m_serverResourceSearchInterval : ResourceSearchInterval.Value;
-        public static float EffectiveResourceCollectRange => m_serverConfigApplied ? m_serverResourceCollectRange : ResourceCollectRange.Value;
-        public static float EffectiveSmelterWaitInterval => m_serverConfigApplied ? m_serverSmelterWaitInterval : SmelterWaitInterval.Value;
-        public static float EffectiveOreSmelterWaitInterval => m_serverConfigApplied ? m_serverOreSmelterWaitInterval : OreSmelterWaitInterval.Value;
-        public static float EffectiveFireplaceWaitInterval => m_serverConfigApplied ? m_serverFireplaceWaitInterval : FireplaceWaitInterval.Value;
-        public static float EffectiveKilnWaitInterval => m_serverConfigApplied ? m_serverKilnWaitInterval : KilnWaitInterval.Value;
-        public static float EffectiveRepairWaitInterval => m_serverConfigApplied ? m_serverRepairWaitInterval : RepairWaitInterval.Value;
-        public static float EffectiveFarmHarvestDropSearchRange => m_serverConfigApplied ? m_serverFarmHarvestDropSearchRange : FarmHarvestDropSearchRange.Value;
-        public static float EffectiveFarmSeedChestSearchRange => m_serverConfigApplied ? m_serverFarmSeedChestSearchRange : FarmSeedChestSearchRange.Value;
-        public static float EffectiveFarmSeedChestSearchInterval => m_serverConfigApplied ? m_serverFarmSeedChestSearchInterval : FarmSeedChestSearchInterval.Value;
-        public static float EffectiveFarmPlantSearchSpacing => m_serverConfigApplied ? m_serverFarmPlantSearchSpacing : FarmPlantSearchSpacing.Value;
-        public static int EffectiveDefaultResourceCapacity => m_serverConfigApplied ? m_serverDefaultResourceCapacity : DefaultResourceCapacity.Value;
-        public static int EffectiveWoodCapacity => m_serverConfigApplied ? m_serverWoodCapacity : WoodCapacity.Value;
-        public static int EffectiveStoneCapacity => m_serverConfigApplied ? m_serverStoneCapacity : StoneCapacity.Value;
-        public static int EffectiveCoalCapacity => m_serverConfigApplied ? m_serverCoalCapacity : CoalCapacity.Value;
-        public static int EffectiveIngotCapacity => m_serverConfigApplied ? m_serverIngotCapacity : IngotCapacity.Value;
+        public static float EffectiveTamingSpeedMultiplier => s_serverConfigApplied ? s_serverTamingSpeedMultiplier : TamingSpeedMultiplier.Value;
+        public static float EffectiveFedDuration => s_serverConfigApplied ? s_serverFedDuration : FedDuration.Value;
+        public static bool EffectiveEnableFulingTaming => s_serverConfigApplied ? s_serverEnableFulingTaming : EnableFulingTaming.Value;
+        public static float EffectiveChestSearchRange => s_serverConfigApplied ? s_serverChestSearchRange : ChestSearchRange.Value;
+        public static float EffectiveChestSearchInterval => s_serverConfigApplied ? s_serverChestSearchInterval : ChestSearchInterval.Value;
+        public static float EffectiveResourceSearchRange => s_serverConfigApplied ? s_serverResourceSearchRange : ResourceSearchRange.Value;
+        public static float EffectiveResourceSearchInterval => s_serverConfigApplied ? s_serverResourceSearchInterval : ResourceSearchInterval.Value;
+        public static float EffectiveResourceCollectRange => s_serverConfigApplied ? s_serverResourceCollectRange : ResourceCollectRange.Value;
+        public static float EffectiveSmelterWaitInterval => s_serverConfigApplied ? s_serverSmelterWaitInterval : SmelterWaitInterval.Value;
+        public static float EffectiveOreSmelterWaitInterval => s_serverConfigApplied ? s_serverOreSmelterWaitInterval : OreSmelterWaitInterval.Value;
+        public static float EffectiveFireplaceWaitInterval => s_serverConfigApplied ? s_serverFireplaceWaitInterval : FireplaceWaitInterval.Value;
+        public static float EffectiveKilnWaitInterval => s_serverConfigApplied ? s_serverKilnWaitInterval : KilnWaitInterval.Value;
+        public static float EffectiveRepairWaitInterval => s_serverConfigApplied ? s_serverRepairWaitInterval : RepairWaitInterval.Value;
+        public static float EffectiveFarmHarvestDropSearchRange => s_serverConfigApplied ? s_serverFarmHarvestDropSearchRange : FarmHarvestDropSearchRange.Value;
+        public static float EffectiveFarmSeedChestSearchRange => s_serverConfigApplied ? s_serverFarmSeedChestSearchRange : FarmSeedChestSearchRange.Value;
+        public static float EffectiveFarmSeedChestSearchInterval => s_serverConfigApplied ? s_serverFarmSeedChestSearchInterval : FarmSeedChestSearchInterval.Value;
+        public static float EffectiveFarmPlantSearchSpacing => s_serverConfigApplied ? s_serverFarmPlantSearchSpacing : FarmPlantSearchSpacing.Value;
+        public static int EffectiveDefaultResourceCapacity => s_serverConfigApplied ? s_serverDefaultResourceCapacity : DefaultResourceCapacity.Value;
+        public static int EffectiveWoodCapacity => s_serverConfigApplied ? s_serverWoodCapacity : WoodCapacity.Value;
+        public static int EffectiveStoneCapacity => s_serverConfigApplied ? s_serverStoneCapacity : StoneCapacity.Value;
+        public static int EffectiveCoalCapacity => s_serverConfigApplied ? s_serverCoalCapacity : CoalCapacity.Value;
+        public static int EffectiveIngotCapacity => s_serverConfigApplied ? s_serverIngotCapacity : IngotCapacity.Value;
 
         /// <summary>
         /// Joins the local values with '|' in a fixed order, which ApplyServerConfig reads by
@@ -174,57 +174,57 @@ namespace GreydwarfWorkers
             int i = 0;
             // float.Parse, int.Parse and bool.Parse throw when text is malformed. Those exceptions
             // are not caught here and escape to the caller.
-            m_serverTamingSpeedMultiplier = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverFedDuration           = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverChestSearchRange      = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverChestSearchInterval   = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverResourceSearchRange   = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverResourceSearchInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverResourceCollectRange  = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverSmelterWaitInterval   = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverOreSmelterWaitInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverFireplaceWaitInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverKilnWaitInterval      = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverRepairWaitInterval    = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverDefaultResourceCapacity = int.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverWoodCapacity          = int.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverStoneCapacity         = int.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverCoalCapacity          = int.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverIngotCapacity         = int.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverTamingSpeedMultiplier = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverFedDuration           = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverChestSearchRange      = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverChestSearchInterval   = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverResourceSearchRange   = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverResourceSearchInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverResourceCollectRange  = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverSmelterWaitInterval   = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverOreSmelterWaitInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverFireplaceWaitInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverKilnWaitInterval      = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverRepairWaitInterval    = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverDefaultResourceCapacity = int.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverWoodCapacity          = int.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverStoneCapacity         = int.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverCoalCapacity          = int.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverIngotCapacity         = int.Parse(parts[i++], CultureInfo.InvariantCulture);
             // The 18th field carries EnableFulingTaming. When a 17-field payload omits it, fuling
             // taming is enabled rather than falling back to the local setting.
             if (parts.Length >= 18)
-                m_serverEnableFulingTaming = bool.Parse(parts[i++]);
+                s_serverEnableFulingTaming = bool.Parse(parts[i++]);
             else
-                m_serverEnableFulingTaming = true;
+                s_serverEnableFulingTaming = true;
             // The four farming fields appear only in the 22-field layout. For the shorter layouts,
             // the local farming values are copied in so these accessors still return the local
             // settings.
             if (parts.Length == 22)
             {
-                m_serverFarmHarvestDropSearchRange  = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-                m_serverFarmSeedChestSearchRange    = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-                m_serverFarmSeedChestSearchInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-                m_serverFarmPlantSearchSpacing      = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+                s_serverFarmHarvestDropSearchRange  = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+                s_serverFarmSeedChestSearchRange    = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+                s_serverFarmSeedChestSearchInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+                s_serverFarmPlantSearchSpacing      = float.Parse(parts[i++], CultureInfo.InvariantCulture);
             }
             else
             {
-                m_serverFarmHarvestDropSearchRange  = FarmHarvestDropSearchRange.Value;
-                m_serverFarmSeedChestSearchRange    = FarmSeedChestSearchRange.Value;
-                m_serverFarmSeedChestSearchInterval = FarmSeedChestSearchInterval.Value;
-                m_serverFarmPlantSearchSpacing      = FarmPlantSearchSpacing.Value;
+                s_serverFarmHarvestDropSearchRange  = FarmHarvestDropSearchRange.Value;
+                s_serverFarmSeedChestSearchRange    = FarmSeedChestSearchRange.Value;
+                s_serverFarmSeedChestSearchInterval = FarmSeedChestSearchInterval.Value;
+                s_serverFarmPlantSearchSpacing      = FarmPlantSearchSpacing.Value;
             }
             // This flag is set last, so the effective accessors never switch to server values
             // until every field has been assigned. If a parse throws earlier, the flag is left as
             // it was. If the flag is already true, earlier assignments are visible right away.
-            m_serverConfigApplied = true;
+            s_serverConfigApplied = true;
         }
 
         /// <summary>
         /// Only the flag is cleared. The stored server values stay in place but go unused until the
         /// next successful ApplyServerConfig overwrites them all.
         /// </summary>
-        public static void ResetServerConfig() { m_serverConfigApplied = false; }
+        public static void ResetServerConfig() { s_serverConfigApplied = false; }
 
         /// <summary>
         /// Binds every entry to the config file under its section and key. This must run before any

@@ -35,56 +35,56 @@ namespace GreydwarfWorkers
         public static ConfigEntry<int> IronCapacity;
 
         // Server override values (received from the dedicated server).
-        private static bool m_serverConfigApplied;
-        private static float m_serverTamingSpeedMultiplier;
-        private static float m_serverFedDuration;
-        private static bool m_serverEnableFulingTaming;
-        private static float m_serverChestSearchRange;
-        private static float m_serverChestSearchInterval;
-        private static float m_serverResourceSearchRange;
-        private static float m_serverResourceSearchInterval;
-        private static float m_serverResourceCollectRange;
-        private static float m_serverSmelterWaitInterval;
-        private static float m_serverOreSmelterWaitInterval;
-        private static float m_serverFireplaceWaitInterval;
-        private static float m_serverKilnWaitInterval;
-        private static float m_serverRepairWaitInterval;
-        private static int m_serverDefaultResourceCapacity;
-        private static int m_serverWoodCapacity;
-        private static int m_serverStoneCapacity;
-        private static int m_serverCoalCapacity;
-        private static int m_serverIronCapacity;
+        private static bool s_serverConfigApplied;
+        private static float s_serverTamingSpeedMultiplier;
+        private static float s_serverFedDuration;
+        private static bool s_serverEnableFulingTaming;
+        private static float s_serverChestSearchRange;
+        private static float s_serverChestSearchInterval;
+        private static float s_serverResourceSearchRange;
+        private static float s_serverResourceSearchInterval;
+        private static float s_serverResourceCollectRange;
+        private static float s_serverSmelterWaitInterval;
+        private static float s_serverOreSmelterWaitInterval;
+        private static float s_serverFireplaceWaitInterval;
+        private static float s_serverKilnWaitInterval;
+        private static float s_serverRepairWaitInterval;
+        private static int s_serverDefaultResourceCapacity;
+        private static int s_serverWoodCapacity;
+        private static int s_serverStoneCapacity;
+        private static int s_serverCoalCapacity;
+        private static int s_serverIronCapacity;
 
         /// <summary>
         /// Stays true until ResetServerConfig, even if later messages arrive with a wrong field
         /// count.
         /// </summary>
-        public static bool ServerConfigApplied => m_serverConfigApplied;
+        public static bool ServerConfigApplied => s_serverConfigApplied;
 
         /// <summary>
         /// While host values are applied, the local entries are not read at all. Before that,
         /// Initialize must have run, or .Value is read from a null entry.
         /// </summary>
-        public static float EffectiveTamingSpeedMultiplier => m_serverConfigApplied ? m_serverTamingSpeedMultiplier : TamingSpeedMultiplier.Value;
-        public static float EffectiveFedDuration => m_serverConfigApplied ? m_serverFedDuration : FedDuration.Value;
-        public static bool EffectiveEnableFulingTaming => m_serverConfigApplied ? m_serverEnableFulingTaming : EnableFulingTaming.Value;
+        public static float EffectiveTamingSpeedMultiplier => s_serverConfigApplied ? s_serverTamingSpeedMultiplier : TamingSpeedMultiplier.Value;
+        public static float EffectiveFedDuration => s_serverConfigApplied ? s_serverFedDuration : FedDuration.Value;
+        public static bool EffectiveEnableFulingTaming => s_serverConfigApplied ? s_serverEnableFulingTaming : EnableFulingTaming.Value;
 
-        public static float EffectiveChestSearchRange => m_serverConfigApplied ? m_serverChestSearchRange : ChestSearchRange.Value;
-        public static float EffectiveChestSearchInterval => m_serverConfigApplied ? m_serverChestSearchInterval : ChestSearchInterval.Value;
-        public static float EffectiveResourceSearchRange => m_serverConfigApplied ? m_serverResourceSearchRange : ResourceSearchRange.Value;
-        public static float EffectiveResourceSearchInterval => m_serverConfigApplied ? m_serverResourceSearchInterval : ResourceSearchInterval.Value;
-        public static float EffectiveResourceCollectRange => m_serverConfigApplied ? m_serverResourceCollectRange : ResourceCollectRange.Value;
-        public static float EffectiveSmelterWaitInterval => m_serverConfigApplied ? m_serverSmelterWaitInterval : SmelterWaitInterval.Value;
-        public static float EffectiveOreSmelterWaitInterval => m_serverConfigApplied ? m_serverOreSmelterWaitInterval : OreSmelterWaitInterval.Value;
-        public static float EffectiveFireplaceWaitInterval => m_serverConfigApplied ? m_serverFireplaceWaitInterval : FireplaceWaitInterval.Value;
-        public static float EffectiveKilnWaitInterval => m_serverConfigApplied ? m_serverKilnWaitInterval : KilnWaitInterval.Value;
-        public static float EffectiveRepairWaitInterval => m_serverConfigApplied ? m_serverRepairWaitInterval : RepairWaitInterval.Value;
+        public static float EffectiveChestSearchRange => s_serverConfigApplied ? s_serverChestSearchRange : ChestSearchRange.Value;
+        public static float EffectiveChestSearchInterval => s_serverConfigApplied ? s_serverChestSearchInterval : ChestSearchInterval.Value;
+        public static float EffectiveResourceSearchRange => s_serverConfigApplied ? s_serverResourceSearchRange : ResourceSearchRange.Value;
+        public static float EffectiveResourceSearchInterval => s_serverConfigApplied ? s_serverResourceSearchInterval : ResourceSearchInterval.Value;
+        public static float EffectiveResourceCollectRange => s_serverConfigApplied ? s_serverResourceCollectRange : ResourceCollectRange.Value;
+        public static float EffectiveSmelterWaitInterval => s_serverConfigApplied ? s_serverSmelterWaitInterval : SmelterWaitInterval.Value;
+        public static float EffectiveOreSmelterWaitInterval => s_serverConfigApplied ? s_serverOreSmelterWaitInterval : OreSmelterWaitInterval.Value;
+        public static float EffectiveFireplaceWaitInterval => s_serverConfigApplied ? s_serverFireplaceWaitInterval : FireplaceWaitInterval.Value;
+        public static float EffectiveKilnWaitInterval => s_serverConfigApplied ? s_serverKilnWaitInterval : KilnWaitInterval.Value;
+        public static float EffectiveRepairWaitInterval => s_serverConfigApplied ? s_serverRepairWaitInterval : RepairWaitInterval.Value;
 
-        public static int EffectiveDefaultResourceCapacity => m_serverConfigApplied ? m_serverDefaultResourceCapacity : DefaultResourceCapacity.Value;
-        public static int EffectiveWoodCapacity => m_serverConfigApplied ? m_serverWoodCapacity : WoodCapacity.Value;
-        public static int EffectiveStoneCapacity => m_serverConfigApplied ? m_serverStoneCapacity : StoneCapacity.Value;
-        public static int EffectiveCoalCapacity => m_serverConfigApplied ? m_serverCoalCapacity : CoalCapacity.Value;
-        public static int EffectiveIronCapacity => m_serverConfigApplied ? m_serverIronCapacity : IronCapacity.Value;
+        public static int EffectiveDefaultResourceCapacity => s_serverConfigApplied ? s_serverDefaultResourceCapacity : DefaultResourceCapacity.Value;
+        public static int EffectiveWoodCapacity => s_serverConfigApplied ? s_serverWoodCapacity : WoodCapacity.Value;
+        public static int EffectiveStoneCapacity => s_serverConfigApplied ? s_serverStoneCapacity : StoneCapacity.Value;
+        public static int EffectiveCoalCapacity => s_serverConfigApplied ? s_serverCoalCapacity : CoalCapacity.Value;
+        public static int EffectiveIronCapacity => s_serverConfigApplied ? s_serverIronCapacity : IronCapacity.Value;
 
         /// <summary>
         /// Field order must match the parse order in ApplyServerConfig. EnableFulingTaming goes
@@ -136,37 +136,37 @@ namespace GreydwarfWorkers
 
             // The index walks the fields in the same order SerializeServerConfig writes them.
             int i = 0;
-            m_serverTamingSpeedMultiplier = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverFedDuration = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverChestSearchRange = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverChestSearchInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverResourceSearchRange = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverResourceSearchInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverResourceCollectRange = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverSmelterWaitInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverOreSmelterWaitInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverFireplaceWaitInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverKilnWaitInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverRepairWaitInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverDefaultResourceCapacity = int.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverWoodCapacity = int.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverStoneCapacity = int.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverCoalCapacity = int.Parse(parts[i++], CultureInfo.InvariantCulture);
-            m_serverIronCapacity = int.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverTamingSpeedMultiplier = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverFedDuration = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverChestSearchRange = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverChestSearchInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverResourceSearchRange = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverResourceSearchInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverResourceCollectRange = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverSmelterWaitInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverOreSmelterWaitInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverFireplaceWaitInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverKilnWaitInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverRepairWaitInterval = float.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverDefaultResourceCapacity = int.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverWoodCapacity = int.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverStoneCapacity = int.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverCoalCapacity = int.Parse(parts[i++], CultureInfo.InvariantCulture);
+            s_serverIronCapacity = int.Parse(parts[i++], CultureInfo.InvariantCulture);
             // The 18th field must read True or False, in any letter case; anything else throws.
             if (parts.Length == 18)
             {
-                m_serverEnableFulingTaming = bool.Parse(parts[i++]);
+                s_serverEnableFulingTaming = bool.Parse(parts[i++]);
             }
             else
             {
                 // Old config format without the Fuling taming toggle — allow Fulings
                 // for backwards compatibility.
-                m_serverEnableFulingTaming = true;
+                s_serverEnableFulingTaming = true;
             }
             // Set only after every field has parsed, so a first message that fails partway never
             // switches the getters to host values.
-            m_serverConfigApplied = true;
+            s_serverConfigApplied = true;
         }
 
         /// <summary>
@@ -175,7 +175,7 @@ namespace GreydwarfWorkers
         /// </summary>
         public static void ResetServerConfig()
         {
-            m_serverConfigApplied = false;
+            s_serverConfigApplied = false;
         }
 
         /// <summary>
