@@ -1,5 +1,4 @@
 using System.IO;
-using GreydwarfWorkersHost;
 using UnityEngine;
 using Xunit;
 

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
-using BepInEx;
 using GreydwarfWorkers;
 using Jotunn.Managers;
 using UnityEngine;
